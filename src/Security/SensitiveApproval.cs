@@ -1,0 +1,17 @@
+namespace SkolskaNaplata.Security;
+/// <summary>
+/// An approval is bound to one user, session, operation and payload hash, and it expires. Consumed
+/// is its only mutable state.
+/// </summary>
+public sealed class SensitiveApproval
+{
+    internal AuthenticationService Owner { get; }
+    internal Guid UserId { get; }
+    internal Guid SessionId { get; }
+    internal string Operation { get; }
+    internal byte[] PayloadHash { get; }
+    internal DateTimeOffset Expires { get; }
+    internal bool Consumed { get; set; }
+    internal SensitiveApproval(AuthenticationService owner, Guid user, Guid session, string operation, byte[] hash, DateTimeOffset expires)
+    { Owner = owner; UserId = user; SessionId = session; Operation = operation; PayloadHash = hash; Expires = expires; }
+}
