@@ -411,3 +411,9 @@ public sealed class StudentImportViewModel : ObservableObject
         }
     }
 }
+// SKELETON: to be written (issue 5).
+public sealed class BatchChargesViewModel : ObservableObject
+{
+    public BatchChargesViewModel(AdministrationService service) { }
+    public IReadOnlyList<ChargeData>? Result { get; private set; }
+}

@@ -24,7 +24,7 @@ namespace SkolskaNaplata
                 : "Novi korisnički nalog";
             RoleInput.ItemsSource = Enum.GetValues<UserRole>()
                 .Select(role => new RoleChoice(role, AuthenticationService.RoleText(role))).ToList();
-            RoleInput.SelectedValue = firstAdministrator ? UserRole.Administrator : UserRole.Registrar;
+            RoleInput.SelectedValue = firstAdministrator ? UserRole.Administrator : UserRole.Finance;
             RoleInput.IsEnabled = !firstAdministrator;
             // Blocks closing while background work runs, so the Closed cleanup cannot dispose the
             // enrollment that work is still using.

@@ -279,8 +279,8 @@ public partial class MainWindow : Window
             "Potvrda osetljive izmene",
             "Unesite svoju lozinku i novi kod autentifikatora. Kod koji ste već koristili za prijavu ne može ponovo da se upotrebi.",
             actor.Username,
-            requireAuthenticator: true,
-            validate: (_, password, code, _) => Task.Run(() => approval = _model.Authentication.ConfirmSensitive(operation, payload, password, code)))
+            confirmation: true,
+            submit: (_, password, code, _) => Task.Run(() => approval = _model.Authentication.ConfirmSensitive(operation, payload, password, code)))
         { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner };
         return dialog.ShowDialog() == true ? approval : null;
     }

@@ -94,6 +94,21 @@ public sealed class PurposeEditor : Core.ObservableObject
     private void Dirty() { _dirty = true; Notify(nameof(IsDirty)); }
     public Domain.PurposeData ToData() => new(Id, Name, PaymentPurpose, AccountId, PaymentCode, Model, ReferenceRule, IsActive) { ChargePerDay = ChargePerDay };
 }
+public sealed class AccountEditor : Core.ObservableObject
+{
+    public Guid Id { get; }
+    public bool IsExisting { get; }
+    public string Heading => IsExisting ? "Izmena računa" : "Novi račun";
+    public AccountEditor(Domain.AccountData? account = null) { Id = account?.Id ?? Guid.NewGuid(); IsExisting = account is not null; _name = account?.Name ?? ""; _number = account?.Number ?? ""; _recipient = account?.Recipient ?? ""; _active = account?.IsActive ?? true; }
+    public string Name { get => _name; set { if (SetField(ref _name, value)) Dirty(); } } private string _name;
+    public string Number { get => _number; set { if (SetField(ref _number, value)) Dirty(); } } private string _number;
+    public string Recipient { get => _recipient; set { if (SetField(ref _recipient, value)) Dirty(); } } private string _recipient;
+    public bool IsActive { get => _active; set { if (SetField(ref _active, value)) Dirty(); } } private bool _active;
+    private string _reason = ""; public string Reason { get => _reason; set { if (SetField(ref _reason, value)) Dirty(); } }
+    public bool IsDirty => _dirty; private bool _dirty;
+    private void Dirty() { _dirty = true; Notify(nameof(IsDirty)); }
+    public Domain.AccountData ToData() => new(Id, Name, Number, Recipient, IsActive);
+}
 public sealed record PurposeRow(Domain.PurposeData Data, string AccountName)
 {
     public string Name => Data.Name; public string PaymentPurpose => Data.PaymentPurpose; public string PaymentCode => Data.PaymentCode; public string Model => Data.Model;
