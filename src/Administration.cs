@@ -411,9 +411,163 @@ public sealed class StudentImportViewModel : ObservableObject
         }
     }
 }
-// SKELETON: to be written (issue 5).
+
+/// <summary>
+/// One active student in the batch list. The changed callback fires only when the mark or the day
+/// count really changes.
+/// </summary>
+public sealed class BatchStudentRow(StudentData student, Action changed) : ObservableObject
+{
+    private bool _selected;
+    private string _days = "";
+    public StudentData Student { get; } = student;
+    public string Number => Student.Number;
+    public string Name => $"{Student.FirstName} {Student.LastName}";
+    public string Classroom => Student.Classroom;
+    public bool IsSelected { get => _selected; set { if (SetField(ref _selected, value)) changed(); } }
+    public string Days { get => _days; set { if (SetField(ref _days, value)) changed(); } }
+
+    /// <summary>The total is the per-day price times this student's days, in input format.</summary>
+    public BatchChargeEntryDraft ToEntry(long dailyPrice)
+    {
+        try
+        {
+            int days = ChargeRules.ParseDays(Days);
+            return new(Student.Id, ChargeRules.FormatInputAmount(ChargeRules.DailyAmount(dailyPrice, days)), dailyPrice, days);
+        }
+        catch (InvalidOperationException error)
+        {
+            throw new InvalidOperationException($"{Student.DisplayName}: {error.Message}");
+        }
+    }
+}
+
+/// <summary>
+/// One charge for many active students: Prepare builds a plan that is only shown; Save stores that
+/// exact plan. Any change to the common fields or the marked students drops the plan.
+/// </summary>
 public sealed class BatchChargesViewModel : ObservableObject
 {
-    public BatchChargesViewModel(AdministrationService service) { }
+    public const string AllClassrooms = "Sva odeljenja";
+    private readonly AdministrationService _service;
+    private readonly IReadOnlyList<BatchStudentRow> _students;
+    private BatchChargePlan? _plan;
+    private string _classroom = AllClassrooms;
+    private string _status = "Izaberite namenu, unesite zajednička polja, označite učenike i pripremite pregled.";
+
+    public BatchChargesViewModel(AdministrationService service)
+    {
+        _service = service;
+        var data = service.Data;
+        Purposes = [.. data.Purposes.Where(p => p.IsActive).OrderBy(p => p.Name)];
+        Accounts = [.. data.Accounts.Where(a => a.IsActive).OrderBy(a => a.Name)];
+        _students = [.. data.Students.Where(s => s.IsActive).OrderBy(s => s.Classroom).ThenBy(s => s.LastName)
+            .ThenBy(s => s.FirstName).Select(s => new BatchStudentRow(s, DropPlan))];
+        Classrooms = [AllClassrooms, .. _students.Select(r => r.Classroom).Distinct().OrderBy(c => c)];
+        foreach (var row in _students) ShownStudents.Add(row);
+        Editor.PropertyChanged += (_, _) => DropPlan();
+        MarkAllShownCommand = new RelayCommand(() => { foreach (var row in ShownStudents) row.IsSelected = true; });
+        PrepareCommand = new RelayCommand(Prepare, () => Result is null);
+        SaveCommand = new RelayCommand(Save, () => _plan is not null && Result is null);
+    }
+
+    public ChargeEditor Editor { get; } = new();
+    public IReadOnlyList<PurposeData> Purposes { get; }
+    public IReadOnlyList<AccountData> Accounts { get; }
+    public IReadOnlyList<string> ReferenceRules { get; } = ["Godina–broj učenika", "Ručni unos"];
+    public IReadOnlyList<string> Classrooms { get; }
+    public ObservableCollection<BatchStudentRow> ShownStudents { get; } = [];
+    public ObservableCollection<ChargeData> PlannedCharges { get; } = [];
+
+    /// <summary>
+    /// A newly chosen purpose copies its account, reference rule and per-day pricing into the
+    /// editor, as the single charge form does.
+    /// </summary>
+    public PurposeData? Purpose
+    {
+        get => Purposes.SingleOrDefault(p => p.Id == Editor.PurposeId);
+        set
+        {
+            if (value is not null && Editor.PurposeId != value.Id)
+            {
+                Editor.PurposeId = value.Id;
+                Editor.AccountId = value.AccountId;
+                Editor.ReferenceRule = ReferenceNumbers.ForNewCharge(value.ReferenceRule);
+                Editor.IsDailyPricing = value.ChargePerDay;
+                Notify(nameof(Purpose));
+                Notify(nameof(Account));
+            }
+        }
+    }
+    public AccountData? Account { get => Accounts.SingleOrDefault(a => a.Id == Editor.AccountId); set { if (value is not null) { Editor.AccountId = value.Id; Notify(nameof(Account)); } } }
+
+    public string Classroom
+    {
+        get => _classroom;
+        set
+        {
+            if (!SetField(ref _classroom, value)) return;
+            ShownStudents.Clear();
+            foreach (var row in _students.Where(r => value == AllClassrooms || r.Classroom == value)) ShownStudents.Add(row);
+        }
+    }
+
+    public string TotalText => _plan is null ? "" : $"Ukupno: {PlannedCharges.Count} zaduženja · {ChargeRules.FormatAmount(_plan.TotalCents)} RSD";
+    public string StatusMessage { get => _status; private set => SetField(ref _status, value); }
     public IReadOnlyList<ChargeData>? Result { get; private set; }
+    public RelayCommand MarkAllShownCommand { get; }
+    public RelayCommand PrepareCommand { get; }
+    public RelayCommand SaveCommand { get; }
+    /// <summary>Raised only after the batch is saved.</summary>
+    public event Action? Completed;
+
+    private void DropPlan()
+    {
+        if (_plan is null) return;
+        _plan = null;
+        PlannedCharges.Clear();
+        Notify(nameof(TotalText));
+        StatusMessage = "Podaci su promenjeni. Pripremite pregled ponovo pre čuvanja.";
+    }
+
+    private void Prepare()
+    {
+        try
+        {
+            DropPlan();
+            var marked = _students.Where(r => r.IsSelected).ToList();
+            var common = Editor.ToBatchCommonDraft();
+            // In daily mode the editor's amount is the per-day price; each student's total is that
+            // price times the student's own days.
+            BatchChargePlan plan;
+            if (Editor.IsDailyPricing)
+            {
+                long price = ChargeRules.ParseAmount(Editor.Amount);
+                plan = _service.PrepareBatchCharges(marked.Select(r => r.ToEntry(price)).ToList(), common);
+            }
+            else plan = _service.PrepareBatchCharges(marked.Select(r => r.Student.Id), common);
+            _plan = plan;
+            foreach (var charge in plan.Charges) PlannedCharges.Add(charge);
+            Notify(nameof(TotalText));
+            StatusMessage = "Pregled je pripremljen. Proverite zaduženja i sačuvajte.";
+        }
+        catch (Exception error) when (UserErrors.IsExpected(error))
+        {
+            StatusMessage = UserErrors.Describe(error);
+        }
+    }
+
+    private void Save()
+    {
+        try
+        {
+            Result = _service.SaveBatchCharges(_plan!);
+            StatusMessage = $"Sačuvano {Result.Count} zaduženja.";
+            Completed?.Invoke();
+        }
+        catch (Exception error) when (UserErrors.IsExpected(error))
+        {
+            StatusMessage = UserErrors.Describe(error);
+        }
+    }
 }

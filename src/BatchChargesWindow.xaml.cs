@@ -1,7 +1,16 @@
-// SKELETON: to be written (issue 5).
-using System.Windows;
 namespace SkolskaNaplata;
-public partial class BatchChargesWindow : Window
+
+public partial class BatchChargesWindow
 {
-    public BatchChargesWindow(BatchChargesViewModel model) { DataContext = model; }
+    public BatchChargesWindow(BatchChargesViewModel model)
+    {
+        InitializeComponent();
+        DataContext = model;
+        model.Completed += Complete;
+        // The model can outlive this window; unsubscribing stops a later Completed from setting
+        // DialogResult on a closed window.
+        Closed += (_, _) => model.Completed -= Complete;
+    }
+
+    private void Complete() => DialogResult = true;
 }
