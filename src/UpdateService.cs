@@ -9,7 +9,7 @@ public sealed record ApplicationUpdate(Version Version, Uri DownloadUri, string 
 
 public static class UpdateService
 {
-    private static readonly Uri Endpoint = new("https://updates.example/download/latest.json");
+    private static readonly Uri Endpoint = new(Environment.GetEnvironmentVariable("SKOLSKA_NAPLATA_UPDATE_URL") ?? "https://updates.example/download/latest.json");
     /// <summary>
     /// With redirects off, any 3xx reply fails the OK check below; no Windows credentials are sent.
     /// </summary>

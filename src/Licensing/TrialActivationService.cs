@@ -8,8 +8,8 @@ namespace SkolskaNaplata.Licensing;
 public static class TrialActivationService
 {
     public const string TermsVersion = "1.0";
-    private static readonly Uri IssueEndpoint = new("https://trial-service.example/api/trial");
-    private static readonly Uri ValidateEndpoint = new("https://trial-service.example/api/trial/validate");
+    private static readonly Uri IssueEndpoint = new(Environment.GetEnvironmentVariable("SKOLSKA_NAPLATA_TRIAL_URL") ?? "https://trial-service.example/api/trial");
+    private static readonly Uri ValidateEndpoint = new(IssueEndpoint.OriginalString + "/validate");
     /// <summary>
     /// Redirects are not followed, so a 3xx reply counts as a failed status.
     /// </summary>
