@@ -77,6 +77,38 @@ public static partial class PaymentConfirmationExcelFile
         var data=new byte[(int)input.Length];input.ReadExactly(data);return Read(data);
     }
 
+    /// <summary>
+    /// Every data row counts as exported; only rows marked DA become confirmations, and any other
+    /// mark, or an unreadable date or charge, refuses the file naming the row.
+    /// </summary>
+    public static PaymentConfirmationBatch Read(byte[] content)
+    {
+        using var stream=new MemoryStream(content,false);
+        using var document=SpreadsheetDocument.Open(stream,false);
+        var workbook=document.WorkbookPart ?? throw new InvalidOperationException("Excel datoteka nema radnu svesku.");
+        var strings=workbook.SharedStringTablePart?.SharedStringTable?.Elements<SharedStringItem>().Select(i=>i.InnerText).ToArray() ?? [];
+        var meta=ReadRows(SheetPart(workbook,"K900"),strings,2,4);
+        if(Value(meta,1,2)!=FormatMarker||Value(meta,2,2)!="1"||!Guid.TryParseExact(Value(meta,3,2),"D",out var exportId))throw new InvalidOperationException("Excel spisak nije napravila Školska naplata ili je njegov servisni list izmenjen.");
+        // Row 1 is the header, so 10,000 exported charges end on row 10,001.
+        var rows=ReadRows(SheetPart(workbook,"Dugovanja"),strings,Headers.Length,MaximumRows+1);
+        if(Enumerable.Range(1,Headers.Length).Any(c=>Value(rows,1,c)!=Headers[c-1]))throw new InvalidOperationException("Zaglavlje lista Dugovanja je izmenjeno. Napravite novi Excel spisak.");
+        var confirmed=new List<PaymentConfirmationRow>();
+        foreach(var r in rows.Keys.Where(r=>r>1))
+        {
+            var paid=Value(rows,r,1).Trim();
+            if(paid.Length==0)continue;
+            if(!paid.Equals("DA",StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException($"Red {r}: u koloni Plaćeno (DA) upišite DA ili ostavite ćeliju praznu.");
+            // Excel keeps a typed date as a day number (46280 is 15.09.2026.); a text cell holds dd.MM.yyyy.
+            var date=Value(rows,r,2).Trim();DateOnly paymentDate;
+            if(double.TryParse(date,NumberStyles.AllowDecimalPoint,CultureInfo.InvariantCulture,out var serial)&&serial<2958466)paymentDate=DateOnly.FromDateTime(DateTime.FromOADate(serial));
+            else if(!DateOnly.TryParseExact(date,"dd.MM.yyyy.",CultureInfo.InvariantCulture,DateTimeStyles.None,out paymentDate))throw new InvalidOperationException($"Red {r}: datum uplate nije ispravan. Unesite ga u obliku dd.MM.yyyy.");
+            if(!int.TryParse(Value(rows,r,6),NumberStyles.None,CultureInfo.InvariantCulture,out var number)||!Guid.TryParseExact(Value(rows,r,15),"D",out var chargeId)||!long.TryParse(Value(rows,r,16),NumberStyles.None,CultureInfo.InvariantCulture,out var cents))
+                throw new InvalidOperationException($"Red {r}: broj, ID ili dug zaduženja nije ispravan. Napravite novi Excel spisak.");
+            confirmed.Add(new(chargeId,number,Value(rows,r,7),Value(rows,r,8),Value(rows,r,9),Value(rows,r,10),Value(rows,r,11),Value(rows,r,12),Value(rows,r,13),cents,paymentDate,Value(rows,r,3),Value(rows,r,4),Value(rows,r,5)));
+        }
+        return new(exportId,rows.Count-1,confirmed);
+    }
+
     private static WorksheetPart SheetPart(WorkbookPart workbook,string name)
     {
         var sheets=(workbook.Workbook ?? throw new InvalidOperationException("Excel datoteka nema radnu svesku.")).Sheets;

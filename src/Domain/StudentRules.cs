@@ -113,6 +113,50 @@ public static partial class StudentExcelFile
         return Read(bytes);
     }
 
+    /// <summary>
+    /// Turns sheet Učenici into the tab-separated text that StudentImportText reads. Values are
+    /// placed by their column letter, a missing row becomes a row of empty cells so row numbers
+    /// stay those of Excel, and a value with a tab, line break or quote is quoted.
+    /// </summary>
+    public static string Read(byte[] content)
+    {
+        using var stream = new MemoryStream(content, false);
+        using var document = SpreadsheetDocument.Open(stream, false);
+        var workbook = document.WorkbookPart ?? throw new InvalidOperationException("Excel datoteka nema radnu svesku.");
+        var sheet = workbook.Workbook?.Sheets?.Elements<Sheet>().FirstOrDefault(s => s.Name?.Value == "Učenici");
+        if (sheet?.Id?.Value is not { } id || workbook.GetPartById(id) is not WorksheetPart part)
+            throw new InvalidOperationException("Excel datoteka nema list Učenici. Upotrebite šablon iz aplikacije.");
+        var strings = workbook.SharedStringTablePart?.SharedStringTable?.Elements<SharedStringItem>().Select(item => item.InnerText).ToArray() ?? [];
+        var rows = new Dictionary<uint, string?[]>();
+        uint rowIndex = 0;
+        foreach (var row in part.Worksheet?.GetFirstChild<SheetData>()?.Elements<Row>() ?? [])
+        {
+            rowIndex = row.RowIndex?.Value ?? rowIndex + 1;
+            var values = new string?[5];
+            var column = 0;
+            foreach (var cell in row.Elements<Cell>())
+            {
+                if (cell.CellFormula != null) throw new InvalidOperationException($"Ćelija {cell.CellReference} sadrži formulu. Upišite samo vrednosti.");
+                // "AA" gives 27; a cell without a reference follows the one before it.
+                column = cell.CellReference?.Value is { } reference
+                    ? reference.TakeWhile(char.IsAsciiLetterUpper).Aggregate(0, (sum, letter) => checked(sum * 26 + letter - 'A' + 1))
+                    : column + 1;
+                var value = Value(cell, strings);
+                if (value.Length == 0) continue;
+                if (column is < 1 or > 5) throw new InvalidOperationException("Dozvoljeno je najviše pet kolona: Ime, Prezime, Odeljenje, Interni broj i Aktivan.");
+                values[column - 1] = value;
+            }
+            if (values.Any(value => value != null)) rows[rowIndex] = values;
+        }
+        // Every row gets as many cells as the widest row that holds a value.
+        var width = rows.Values.Select(values => Array.FindLastIndex(values, value => value != null) + 1).DefaultIfEmpty().Max();
+        var last = rows.Count == 0 ? 0 : (int)rows.Keys.Max();
+        return string.Join("\n", Enumerable.Range(1, last).Select(r => string.Join('\t', Enumerable.Range(0, width).Select(c =>
+            rows.TryGetValue((uint)r, out var values) && values[c] is { } value
+                ? value.IndexOfAny(['\t', '\r', '\n', '"']) < 0 ? value : "\"" + value.Replace("\"", "\"\"") + "\""
+                : ""))));
+    }
+
     private static string Value(Cell cell, string[] strings)
     {
         var raw = cell.CellValue?.Text ?? "";
