@@ -72,7 +72,7 @@ public static class SlipPdf
         // Student names are drawn only when internalNames is set, and the default is false.
         if(internalNames)
         {
-            g.DrawString("INTERNA ŠTAMPA SA IMENIMA - NE DELITI RODITELJIMA",small,ink,X(8),Y(191));Text($"{charge.StudentName} | {charge.Classroom} | interni broj {charge.StudentNumber}",8,199,194,3,10,9);
+            g.DrawString("INTERNA ŠTAMPA SA IMENIMA - NE DELITI RODITELJIMA",small,ink,X(8),X(191));Text($"{charge.StudentName} | {charge.Classroom} | interni broj {charge.StudentNumber}",8,199,194,3,10,9);
         }
         g.DrawLine(new XPen(XColors.Gray,.45),X(8),Y(280),X(202),Y(280));g.DrawString("Školska naplata",label,ink,X(8),Y(286));g.DrawString($"{pageNumber} / {pages}",label,ink,X(191),Y(286));
         void Caption(string caption,double x,double width){g.DrawLine(pen,X(x),Y(87),X(x+width),Y(87));g.DrawString(caption,label,ink,X(x),Y(91));}
