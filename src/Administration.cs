@@ -123,7 +123,7 @@ public sealed class StudentEditor : ObservableObject
     /// </summary>
     public string FirstName { get => _firstName; set { if (SetField(ref _firstName, value)) Dirty(); } }
     public string LastName { get => _lastName; set { if (SetField(ref _lastName, value)) Dirty(); } }
-    public string Classroom { get => _classroom; set { if (SetField(ref _classroom, value)) Dirty(); } }
+    public string Classroom { get => _classroom; set { if (value is not null && SetField(ref _classroom, value)) Dirty(); } }
     public string Reason { get => _reason; set { if (SetField(ref _reason, value)) Dirty(); } }
     public bool IsActive { get => _active; set { if (SetField(ref _active, value)) Dirty(); } }
     public bool AllowSimilar { get => _allowSimilar; set { if (SetField(ref _allowSimilar, value)) Dirty(); } }

@@ -35,6 +35,7 @@ public static class Program
             else LoginCoordinator.Show(auth, null, "");
             if (!auth.IsAuthenticated) return;
             if (string.IsNullOrWhiteSpace(service.Data.School.Name)) new SchoolSetupWindow(service).ShowDialog();
+            if (!auth.IsAuthenticated && !LoginCoordinator.Show(auth, null, "")) return;
 
             var window = new MainWindow(new MainWindowViewModel(service));
             using var guard = new WindowsSessionGuard(() => window.Dispatcher.BeginInvoke(() => { auth.Lock(); window.OnWindowsSessionEnded(); }));
