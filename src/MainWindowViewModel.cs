@@ -1175,5 +1175,5 @@ public sealed class MainWindowViewModel : ObservableObject
         foreach (Guid id in SlipIds(true)) _service.PreviewSlip(id);
     }
     public void RecordPrintedSlips() => Execute(() => _service.RecordPrintedSlips(SlipIds(true)), "Štampane uplatnice su evidentirane kao izrađene.");
-    public void ExportIssuedDebts(string path) => Execute(() => { Authentication.Require(Access.Finance); int count = PaymentConfirmationExcelFile.WriteNew(path, _service.Data); SetStatus($"Excel spisak je sačuvan. Sadrži {count} otvorenih dugovanja za izrađene uplatnice.", false); }, "Excel spisak dugovanja za finansije je sačuvan.");
+    public void ExportIssuedDebts(string path) { int? count = null; Execute(() => { Authentication.Require(Access.Finance); count = PaymentConfirmationExcelFile.WriteNew(path, _service.Data); }, "Excel spisak dugovanja za finansije je sačuvan."); if (count is not null && !IsError) SetStatus($"Excel spisak je sačuvan. Sadrži {count} otvorenih dugovanja za izrađene uplatnice.", false); }
 }

@@ -20,13 +20,14 @@ public partial class StudentImportWindow
         model.Completed += Complete;
         // Whenever rows change and nothing is selected, the first row is selected again so the
         // preview never loses its selection while rows exist.
-        model.Rows.CollectionChanged += (_, _) =>
+        System.Collections.Specialized.NotifyCollectionChangedEventHandler rowsChanged = (_, _) =>
         {
             if (PreviewGrid.SelectedItem is null && model.Rows.Count > 0)
             {
                 PreviewGrid.SelectedIndex = 0;
             }
         };
+        model.Rows.CollectionChanged += rowsChanged;
         Closing += (_, e) =>
         {
             // No prompt if a result exists, the session has ended, or no source text was loaded.
@@ -49,8 +50,10 @@ public partial class StudentImportWindow
         Closed += (_, _) =>
         {
             // The model is passed in and can outlive this window; unsubscribing stops a later
-            // Completed from setting DialogResult on a closed window, which WPF rejects.
+            // Completed from setting DialogResult on a closed window, which WPF rejects, and later
+            // row changes from reaching its grid.
             model.Completed -= Complete;
+            model.Rows.CollectionChanged -= rowsChanged;
             model.SourceText = "";
         };
     }
