@@ -40,14 +40,14 @@ public static class SlipPdf
             var canvas=new Canvas{Width=page.Width,Height=page.Height};
             // The canvas is addressed in points at A4 size (595.28 × 841.89), so DrawPage uses the
             // same coordinates for PDF and print.
-            using(var g=XGraphics.FromCanvas(canvas,new PdfSharp.Drawing.XSize(595.2755905511812,841.8897637795276),PdfSharp.Drawing.XGraphicsUnit.Point))DrawPage(g,slips[i],internalNames,i+1,slips.Count);
+            using(var g=XGraphics.FromCanvas(canvas,new XSize(595.2755905511812,841.8897637795276),XGraphicsUnit.Point))DrawPage(g,slips[i],internalNames,i+1,slips.Count);
             page.Children.Add(canvas);document.Pages.Add(new PageContent{Child=page});
         }
         return document;
     }
     static void DrawPage(XGraphics g,SlipDocument slip,bool internalNames,int pageNumber,int pages)
     {
-        var charge=slip.Charge;var label=new XFont("Arial",8);var small=new XFont("Arial",10,PdfSharp.Drawing.XFontStyleEx.Bold);var title=new XFont("Arial",15,PdfSharp.Drawing.XFontStyleEx.Bold);
+        var charge=slip.Charge;var label=new XFont("Arial",8);var small=new XFont("Arial",10,XFontStyleEx.Bold);var title=new XFont("Arial",15,XFontStyleEx.Bold);
         var pen=new XPen(XColors.Black,.6);var ink=XBrushes.Black;
         g.DrawString("NALOG ZA UPLATU",title,ink,X(110),Y(10));
         g.DrawLine(pen,X(104),Y(13),X(104),Y(79));
@@ -57,7 +57,7 @@ public static class SlipPdf
         Box("račun primaoca",charge.AccountNumber,110,47,92,8,11);Box("model",charge.Model,110,69,13,8,11);Box("poziv na broj (odobrenje)",charge.Reference,127,69,75,8,10);
         Caption("potpis platioca",8,61);Caption("mesto i datum prijema",82,59);Caption("datum izvršenja",151,35);g.DrawString("hitno",label,ink,X(193),Y(81));g.DrawRectangle(pen,X(193),Y(83),X(9),X(8));
         // The dashed cut line lies at the bottom edge of the 99 mm form.
-        var cut=new XPen(XColors.Gray,.45){DashStyle=PdfSharp.Drawing.XDashStyle.Dash};g.DrawLine(cut,X(8),Y(FormHeightMillimeters),X(202),Y(FormHeightMillimeters));
+        var cut=new XPen(XColors.Gray,.45){DashStyle=XDashStyle.Dash};g.DrawLine(cut,X(8),Y(FormHeightMillimeters),X(202),Y(FormHeightMillimeters));
         if(slip.QrPayload!=null)
         {
             // The 33 mm square is split into n equal modules. With n = 33, each module is 1 mm.
@@ -81,15 +81,15 @@ public static class SlipPdf
             g.DrawString(caption,label,ink,X(x),Y(y-2));g.DrawRectangle(pen,X(x),Y(y),X(width),X(height));if(value.Length==0)return;
             // A single-line box centres its text vertically and may shrink to 9 pt. Multi-line
             // boxes start at the top edge and may shrink to 8 pt.
-            var font=FitText(value,X(width-4),maximumLines,fontSize,maximumLines==1?9:8);double top=maximumLines==1?Y(y+height/2)+font.Item1.Size*.35:Y(y+1.5)+font.Item1.Size;
-            for(int i=0;i<font.Item2.Count;i++)g.DrawString(font.Item2[i],font.Item1,ink,X(x+2),top+i*font.Item1.Size*1.15);
+            var fitted=FitText(value,X(width-4),maximumLines,fontSize,maximumLines==1?9:8);double top=maximumLines==1?Y(y+height/2)+fitted.Font.Size*.35:Y(y+1.5)+fitted.Font.Size;
+            for(int i=0;i<fitted.Lines.Count;i++)g.DrawString(fitted.Lines[i],fitted.Font,ink,X(x+2),top+i*fitted.Font.Size*1.15);
         }
         void Text(string value,double x,double y,double width,int maximumLines,double fontSize,double minimumSize)
         {
             var fitted=FitText(value,X(width),maximumLines,fontSize,minimumSize);
-            for(int i=0;i<fitted.Item2.Count;i++)g.DrawString(fitted.Item2[i],fitted.Item1,ink,X(x),X(y)+i*fitted.Item1.Size*1.2);
+            for(int i=0;i<fitted.Lines.Count;i++)g.DrawString(fitted.Lines[i],fitted.Font,ink,X(x),X(y)+i*fitted.Font.Size*1.2);
         }
-        (XFont,List<string>) FitText(string text,double width,int maximumLines,double fontSize,double minimumSize)
+        (XFont Font,List<string> Lines) FitText(string text,double width,int maximumLines,double fontSize,double minimumSize)
         {
             // The font shrinks in 0.25 pt steps until the lines fit. Going from 10 to 9 pt allows
             // five attempts.
@@ -126,5 +126,5 @@ public static class SlipPdf
     /// Converts millimetres to points: 210 × 72 / 25.4 ≈ 595.28. Y adds an 8 mm top margin, so Y(0)
     /// is 8 mm down the page.
     /// </summary>
-    internal static double X(double value)=>value*72/25.4;internal static double Y(double value)=>X(8+value);
+    internal static double X(double value)=>value*72/25.4;internal static double Y(double value)=>X(Margin+value);
 }
