@@ -82,7 +82,7 @@ public sealed class MainWindowViewModel : ObservableObject
     /// </summary>
     private int _selectedSessionTimeoutMinutes = 15;
     private int _savedSessionTimeoutMinutes = 15;
-    private PaymentEditor _paymentEditor = new((PaymentData?)null);
+    private PaymentEditor _paymentEditor = new(null);
     private string _paymentSearch = "";
     private string _paymentReversalReason = "";
     private string _slipSearch = "";
@@ -882,7 +882,7 @@ public sealed class MainWindowViewModel : ObservableObject
     void InitializePayments()
     {
         _paymentEditor.PropertyChanged += PaymentDraftChanged;
-        NewPaymentCommand = new(() => { if (AllowDiscard(PaymentDraftDirty)) { SetPaymentEditor(new((PaymentData?)null)); IsPaymentEditorOpen = true; } }, () => CanManagePayments);
+        NewPaymentCommand = new(() => { if (AllowDiscard(PaymentDraftDirty)) { SetPaymentEditor(new(null)); IsPaymentEditorOpen = true; } }, () => CanManagePayments);
         ImportPaidDebtsCommand = new(() => PaidDebtsImportRequested?.Invoke(), () => CanManagePayments);
         AllocateRemainingPaymentCommand = new(() =>
         {
@@ -920,9 +920,9 @@ public sealed class MainWindowViewModel : ObservableObject
             var saved = PaymentEditor.Existing is { } existing
                 ? _service.AllocatePayment(existing.Id, allocations, PaymentEditor.ReviewReason)
                 : _service.SavePayment(PaymentEditor.ToDraft(allocations));
-            SetPaymentEditor(new((PaymentData?)null)); IsPaymentEditorOpen = false; SelectedPayment = saved;
+            SetPaymentEditor(new(null)); IsPaymentEditorOpen = false; SelectedPayment = saved;
         }, "Uplata i raspodela su sačuvane."), () => CanManagePayments && IsPaymentEditorOpen);
-        DiscardPaymentCommand = new(() => { if (AllowDiscard(PaymentDraftDirty)) { SetPaymentEditor(new((PaymentData?)null)); IsPaymentEditorOpen = false; } });
+        DiscardPaymentCommand = new(() => { if (AllowDiscard(PaymentDraftDirty)) { SetPaymentEditor(new(null)); IsPaymentEditorOpen = false; } });
         MarkSelectedTargetPaidCommand = new(() =>
         {
             if (SelectedPaymentTarget is not { } target || !AllowDiscard(PaymentDraftDirty)) return;
@@ -993,7 +993,7 @@ public sealed class MainWindowViewModel : ObservableObject
         }
         SelectedPaymentTarget = PaymentTargets.SingleOrDefault(t => t.Charge.Id == selectedId);
     }
-    void ResetPayments() { foreach (var target in PaymentTargets) target.PropertyChanged -= TargetAmountChanged; PaymentTargets.Clear(); SetPaymentEditor(new((PaymentData?)null)); IsPaymentEditorOpen = false; ClosePaymentReversal(); SelectedPayment = null; PaymentSearch = ""; IncludeReversedPayments = false; }
+    void ResetPayments() { foreach (var target in PaymentTargets) target.PropertyChanged -= TargetAmountChanged; PaymentTargets.Clear(); SetPaymentEditor(new(null)); IsPaymentEditorOpen = false; ClosePaymentReversal(); SelectedPayment = null; PaymentSearch = ""; IncludeReversedPayments = false; }
     void RefreshPayments()
     {
         // Numbers come from the normalized accounts plus those recorded on charges. The collection
@@ -1061,12 +1061,12 @@ public sealed class MainWindowViewModel : ObservableObject
     {
         ExportSingleSlipCommand = new(() => SingleSlipExportRequested?.Invoke(), () => CanExportSlips && SelectedSlip is not null);
         // Batch PDF and print accept between 1 and 100 marked slips.
-        ExportBatchSlipsCommand = new(() => BatchSlipsExportRequested?.Invoke(), () => CanExportSlips && SlipBatchCount is >= 1 and <= 100);
-        PrintBatchSlipsCommand = new(() => BatchSlipsPrintRequested?.Invoke(), () => CanExportSlips && SlipBatchCount is >= 1 and <= 100);
+        ExportBatchSlipsCommand = new(() => BatchSlipsExportRequested?.Invoke(), () => CanExportSlips && SlipBatchCount is >= 1 and <= Printing.SlipPdf.MaximumBatch);
+        PrintBatchSlipsCommand = new(() => BatchSlipsPrintRequested?.Invoke(), () => CanExportSlips && SlipBatchCount is >= 1 and <= Printing.SlipPdf.MaximumBatch);
         ExportIssuedDebtsCommand = new(() => IssuedDebtsExportRequested?.Invoke(), () => CanExportSlips && _snapshot.SlipIssues.Count > 0);
         // All marks are cleared first, then only the first 100 visible rows are marked, matching
         // the batch limit.
-        SelectVisibleSlipsCommand = new(() => { foreach (var slip in Slips) slip.Included = false; foreach (var slip in Slips.Take(100)) slip.Included = true; }, () => IsUnlocked);
+        SelectVisibleSlipsCommand = new(() => { foreach (var slip in Slips) slip.Included = false; foreach (var slip in Slips.Take(Printing.SlipPdf.MaximumBatch)) slip.Included = true; }, () => IsUnlocked);
         ClearSlipSelectionCommand = new(() => { foreach (var slip in Slips) slip.Included = false; });
     }
 
@@ -1088,15 +1088,15 @@ public sealed class MainWindowViewModel : ObservableObject
         Guid? selectedId = SelectedSlip?.Data.Id;
         // Batch marks and the selection are carried over by charge Id. Rows the new search hides
         // lose their mark.
-        var selectedIds = Slips.Where(s => s.Included).Select(s => s.Data.Id).ToHashSet();
+        var includedIds = Slips.Where(s => s.Included).Select(s => s.Data.Id).ToHashSet();
         Slips.Clear();
         // A slip is flagged as issued when any slip issue record points at its charge.
-        var issuedCharges = _snapshot.SlipIssues.Select(issue => issue.ChargeId).ToHashSet();
+        var issuedChargeIds = _snapshot.SlipIssues.Select(issue => issue.ChargeId).ToHashSet();
         foreach (var charge in _snapshot.Charges
             .Where(c => c.Cancellation is null
                         && $"{c.Number:D6} {c.StudentName} {c.StudentNumber} {c.Classroom} {c.PurposeName} {c.Period} {c.Reference}".Contains(SlipSearch.Trim(), StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(c => c.Number))
-            Slips.Add(new(charge, issuedCharges.Contains(charge.Id), SlipSelectionChanged) { Included = selectedIds.Contains(charge.Id) });
+            Slips.Add(new(charge, issuedChargeIds.Contains(charge.Id), SlipSelectionChanged) { Included = includedIds.Contains(charge.Id) });
         SelectedSlip = Slips.SingleOrDefault(s => s.Data.Id == selectedId);
         SlipSelectionChanged();
     }
