@@ -290,14 +290,14 @@ public partial class MainWindow : Window
         var selected = _model.SelectedUser;
         if (selected is null)
             return;
-        var reason = new ReasonDialog("Ponovna registracija: " + selected.Username) { Owner = this };
-        if (reason.ShowDialog() != true)
+        var reasonDialog = new ReasonDialog("Ponovna registracija: " + selected.Username) { Owner = this };
+        if (reasonDialog.ShowDialog() != true)
             return;
         try
         {
             // The reason is normalized once so the approved payload and the reset use identical
             // text, limited to 300 characters.
-            var normalizedReason = DataRules.Required(reason.Reason, "razlog ponovne registracije", 300);
+            var normalizedReason = DataRules.Required(reasonDialog.Reason, "razlog ponovne registracije", 300);
             // The approval is bound to the operation and payload. The payload is built from the
             // same id and normalized reason that are passed to ResetAuthenticator below.
             var approval = ConfirmSensitive("reset-totp", AuthenticationService.ResetPayload(selected.Id, normalizedReason));
@@ -449,13 +449,13 @@ public partial class MainWindow : Window
                 return;
             // Reading only parses the file. Nothing is posted until the user confirms the summary
             // below.
-            var read = _model.ReadPaymentConfirmations(open.FileName);
+            var confirmations = _model.ReadPaymentConfirmations(open.FileName);
             // The total is the sum of the expected outstanding cents of the confirmed rows, shown
             // so the user approves the exact amount to be closed.
-            var authorizedAmount = ChargeRules.FormatAmount(read.ConfirmedRows.Sum(row => row.ExpectedOutstandingCents));
-            var summary = $"Excel spisak ima {read.ExportedRows} redova, a {read.ConfirmedRows.Count} je označeno kao plaćeno.\n\nUkupan iznos za zatvaranje: {authorizedAmount} RSD.\n\nAplikacija će proveriti svako zaduženje, iznos, izvod i transakciju. Uvoz se čuva odjednom; ako jedan red nije ispravan, ništa neće biti knjiženo. Nastaviti?";
+            var authorizedAmount = ChargeRules.FormatAmount(confirmations.ConfirmedRows.Sum(row => row.ExpectedOutstandingCents));
+            var summary = $"Excel spisak ima {confirmations.ExportedRows} redova, a {confirmations.ConfirmedRows.Count} je označeno kao plaćeno.\n\nUkupan iznos za zatvaranje: {authorizedAmount} RSD.\n\nAplikacija će proveriti svako zaduženje, iznos, izvod i transakciju. Uvoz se čuva odjednom; ako jedan red nije ispravan, ništa neće biti knjiženo. Nastaviti?";
             if (MessageBox.Show(this, summary, "Potvrda uvoza uplata", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
-                _model.ImportPaymentConfirmations(read);
+                _model.ImportPaymentConfirmations(confirmations);
         }
         catch (Exception exception) when (Core.UserErrors.IsExpected(exception))
         {

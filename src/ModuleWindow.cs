@@ -27,14 +27,14 @@ public sealed class PaymentEditor : Core.ObservableObject
     /// cents gives "123.45"). The review reason always starts blank. A new payment defaults to
     /// today's date.
     /// </summary>
-    public PaymentEditor(Domain.PaymentData? existing = null) { Existing = existing; _account = existing?.AccountNumber ?? ""; _model = existing?.Model ?? "00"; _reference = existing?.Reference ?? ""; _amount = existing is null ? "" : (existing.AmountCents / 100m).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture); _statement = existing?.Statement ?? ""; _transaction = existing?.Transaction ?? ""; _note = existing?.Note ?? ""; _reason = ""; _date = existing?.Date.ToDateTime(TimeOnly.MinValue) ?? DateTime.Today; }
+    public PaymentEditor(Domain.PaymentData? existing = null) { Existing = existing; _accountNumber = existing?.AccountNumber ?? ""; _model = existing?.Model ?? "00"; _reference = existing?.Reference ?? ""; _amount = existing is null ? "" : (existing.AmountCents / 100m).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture); _statement = existing?.Statement ?? ""; _transaction = existing?.Transaction ?? ""; _note = existing?.Note ?? ""; _reason = ""; _date = existing?.Date.ToDateTime(TimeOnly.MinValue) ?? DateTime.Today; }
     /// <summary>
     /// The fields are assigned directly, so the setters do not mark the form dirty. The flag is set
     /// by hand so this prefilled form counts as unsaved. The charge number is zero-padded to six
     /// digits (42 gives "000042").
     /// </summary>
-    public PaymentEditor(Domain.ChargeData charge, long outstandingCents) : this() { _account = charge.AccountNumber; _model = charge.Model; _reference = charge.Reference; _amount = Domain.ChargeRules.FormatInputAmount(outstandingCents); _date = DateTime.Today; _note = $"Ručna potvrda pune uplate za zaduženje {charge.Number:D6}."; _dirty = true; }
-    public string AccountNumber { get => _account; set { if (SetField(ref _account, value)) Dirty(); } } private string _account;
+    public PaymentEditor(Domain.ChargeData charge, long outstandingCents) : this() { _accountNumber = charge.AccountNumber; _model = charge.Model; _reference = charge.Reference; _amount = Domain.ChargeRules.FormatInputAmount(outstandingCents); _date = DateTime.Today; _note = $"Ručna potvrda pune uplate za zaduženje {charge.Number:D6}."; _dirty = true; }
+    public string AccountNumber { get => _accountNumber; set { if (SetField(ref _accountNumber, value)) Dirty(); } } private string _accountNumber;
     public string Model { get => _model; set { if (SetField(ref _model, value)) Dirty(); } } private string _model;
     public string Reference { get => _reference; set { if (SetField(ref _reference, value)) Dirty(); } } private string _reference;
     public string Amount { get => _amount; set { if (SetField(ref _amount, value)) Dirty(); } } private string _amount;
@@ -70,9 +70,9 @@ public sealed class PurposeEditor : Core.ObservableObject
     /// A new purpose gets its Guid once, so repeated ToData calls from one editor keep the same Id.
     /// A new purpose's AccountId stays Guid.Empty until one is picked.
     /// </summary>
-    public PurposeEditor(Domain.PurposeData? purpose = null) { Id = purpose?.Id ?? Guid.NewGuid(); IsExisting = purpose is not null; _name = purpose?.Name ?? ""; _purpose = purpose?.PaymentPurpose ?? ""; _code = purpose?.PaymentCode ?? ""; _model = purpose?.Model ?? "00"; _rule = Domain.ReferenceNumbers.ForNewCharge(purpose?.ReferenceRule ?? "Godina–broj učenika"); _accountId = purpose?.AccountId ?? Guid.Empty; _active = purpose?.IsActive ?? true; _chargePerDay = purpose?.ChargePerDay ?? false; }
+    public PurposeEditor(Domain.PurposeData? purpose = null) { Id = purpose?.Id ?? Guid.NewGuid(); IsExisting = purpose is not null; _name = purpose?.Name ?? ""; _paymentPurpose = purpose?.PaymentPurpose ?? ""; _code = purpose?.PaymentCode ?? ""; _model = purpose?.Model ?? "00"; _rule = Domain.ReferenceNumbers.ForNewCharge(purpose?.ReferenceRule ?? "Godina–broj učenika"); _accountId = purpose?.AccountId ?? Guid.Empty; _active = purpose?.IsActive ?? true; _chargePerDay = purpose?.ChargePerDay ?? false; }
     public string Name { get => _name; set { if (SetField(ref _name, value)) Dirty(); } } private string _name;
-    public string PaymentPurpose { get => _purpose; set { if (SetField(ref _purpose, value)) Dirty(); } } private string _purpose;
+    public string PaymentPurpose { get => _paymentPurpose; set { if (SetField(ref _paymentPurpose, value)) Dirty(); } } private string _paymentPurpose;
     public string PaymentCode { get => _code; set { if (SetField(ref _code, value)) Dirty(); } } private string _code;
     /// <summary>
     /// ReferencePreview depends on both Model and ReferenceRule, so both setters raise it.
@@ -123,17 +123,16 @@ public sealed class ReasonDialog : Window
     public string Reason => _reason.Text.Trim();
     public ReasonDialog(string title)
     {
-        var reason = new TextBox { MaxLength = 300, AcceptsReturn = true, MinHeight = 70, TextWrapping = TextWrapping.Wrap, Margin = new(0, 12, 0, 16) };
-        _reason = reason;
+        _reason = new TextBox { MaxLength = 300, AcceptsReturn = true, MinHeight = 70, TextWrapping = TextWrapping.Wrap, Margin = new(0, 12, 0, 16) };
         Title = title; Width = 520; SizeToContent = SizeToContent.Height; ResizeMode = ResizeMode.NoResize; WindowStartupLocation = WindowStartupLocation.CenterOwner;
         var panel = new StackPanel { Margin = new(24) };
         panel.Children.Add(new TextBlock { Text = "Unesite razlog ponovne registracije autentifikatora.", TextWrapping = TextWrapping.Wrap });
-        panel.Children.Add(reason);
-        var save = new Button { Content = "Nastavi", Padding = new(16, 8, 16, 8), HorizontalAlignment = HorizontalAlignment.Left };
+        panel.Children.Add(_reason);
+        var continueButton = new Button { Content = "Nastavi", Padding = new(16, 8, 16, 8), HorizontalAlignment = HorizontalAlignment.Left };
         // Continue does nothing until a non-blank reason is entered. Closing the window any other
         // way leaves DialogResult unset.
-        save.Click += (_, _) => { if (!string.IsNullOrWhiteSpace(Reason)) DialogResult = true; };
-        panel.Children.Add(save);
+        continueButton.Click += (_, _) => { if (!string.IsNullOrWhiteSpace(Reason)) DialogResult = true; };
+        panel.Children.Add(continueButton);
         Content = panel;
     }
 }

@@ -18,10 +18,10 @@ public partial class SchoolSetupWindow : Window
     {
         try
         {
-            var valid = Domain.AdministrationService.ValidateSchool(SchoolNameInput.Text, AddressInput.Text, SchoolEmailInput.Text, SenderEmailInput.Text);
+            var school = Domain.AdministrationService.ValidateSchool(SchoolNameInput.Text, AddressInput.Text, SchoolEmailInput.Text, SenderEmailInput.Text);
             // Validation may return empty addresses, but this form requires both.
-            if (valid.Email.Length == 0 || valid.NotificationSenderEmail.Length == 0) throw new InvalidOperationException("Unesite školsku email adresu i adresu pošiljaoca obaveštenja.");
-            _service.SaveSchool(valid.Name, valid.Address, null, valid.Email, valid.NotificationSenderEmail);
+            if (school.Email.Length == 0 || school.NotificationSenderEmail.Length == 0) throw new InvalidOperationException("Unesite školsku email adresu i adresu pošiljaoca obaveštenja.");
+            _service.SaveSchool(school.Name, school.Address, null, school.Email, school.NotificationSenderEmail);
             // The dialog closes as accepted only after the save succeeds. Expected errors keep it
             // open with the message shown, and other exceptions propagate.
             DialogResult = true;

@@ -105,7 +105,7 @@ public partial class StudentImportWindow
 
             var text = Clipboard.GetText();
             // Pasted text over 2,000,000 characters is refused before it reaches the model.
-            if (text.Length > 2000000)
+            if (text.Length > Domain.StudentImportText.MaximumCharacters)
             {
                 _model.SetStatus("Kopirani tekst je prevelik. Izaberite manji opseg ćelija.", true);
                 return;
