@@ -120,7 +120,7 @@ public sealed class AdministrationService
     {
         // Both limits are checked against the given snapshot, which during a batch already holds
         // the earlier entries.
-        if (data.Charges.Count >= 10_000 || data.LastChargeNumber >= 999_999)
+        if (data.Charges.Count >= ChargeRules.MaximumCharges || data.LastChargeNumber >= 999_999)
             throw new InvalidOperationException("Dostignuto je ograničenje zaduženja.");
         var student = data.Students.SingleOrDefault(s => s.Id == draft.StudentId && s.IsActive) ??
                       throw new InvalidOperationException("Izaberite aktivnog učenika.");
@@ -463,7 +463,7 @@ public sealed class AdministrationService
         if (batch.ConfirmedRows.Count is < 1 or > 1_000)
             throw new InvalidOperationException("Jednim Excel uvozom možete potvrditi od 1 do 1.000 uplata.");
         // Reversed payments stay in the list and count toward the cap.
-        if (Data.Payments.Count + batch.ConfirmedRows.Count > 10_000)
+        if (Data.Payments.Count + batch.ConfirmedRows.Count > PaymentRules.MaximumPayments)
             throw new InvalidOperationException("Uvoz bi prekoračio ograničenje evidencije uplata.");
         // Only charges whose slip was issued at least once can be confirmed.
         var issued = Data.SlipIssues.Select(i => i.ChargeId).ToHashSet();
@@ -517,7 +517,7 @@ public sealed class AdministrationService
         lock (store.SyncRoot)
         {
         _auth.Require(Access.Finance);
-        if (Data.Payments.Count >= 10_000)
+        if (Data.Payments.Count >= PaymentRules.MaximumPayments)
             throw new InvalidOperationException("Dostignuto je ograničenje od 10.000 uplata.");
         var payment = new PaymentData(Guid.NewGuid(), DataRules.AccountNumber(draft.AccountNumber), draft.Model,
             PaymentRules.Reference(draft.Reference, draft.Model), draft.Date, ChargeRules.ParseAmount(draft.Amount),
@@ -589,7 +589,7 @@ public sealed class AdministrationService
         lock (store.SyncRoot)
         {
         _auth.Require(Access.Finance);
-        if (ids.Count is < 1 or > 100 || ids.Distinct().Count() != ids.Count)
+        if (ids.Count is < 1 or > SlipPdf.MaximumBatch || ids.Distinct().Count() != ids.Count)
             throw new InvalidOperationException("Izaberite 1–100 različitih zaduženja.");
         var bytes = SlipPdf.Create(ids.Select(id => IpsQr.Preview(FindCharge(id))).ToList(), internalNames);
         // Authorize again after the synchronous QR/PDF work. A demoted session must not touch stored data.
@@ -616,7 +616,7 @@ public sealed class AdministrationService
         lock (store.SyncRoot)
         {
         _auth.Require(Access.Finance);
-        if (ids.Count is < 1 or > 100 || ids.Distinct().Count() != ids.Count)
+        if (ids.Count is < 1 or > SlipPdf.MaximumBatch || ids.Distinct().Count() != ids.Count)
             throw new InvalidOperationException("Izaberite 1–100 različitih zaduženja.");
         // Building a print document records nothing; a finished print is reported through
         // RecordPrintedSlips.
@@ -640,12 +640,12 @@ public sealed class AdministrationService
 
     private void RecordIssuedSlips(IReadOnlyList<Guid> ids, string method)
     {
-        if (ids.Count is < 1 or > 100 || ids.Distinct().Count() != ids.Count)
+        if (ids.Count is < 1 or > SlipPdf.MaximumBatch || ids.Distinct().Count() != ids.Count)
             throw new InvalidOperationException("Izaberite 1–100 različitih zaduženja.");
-        var already = Data.SlipIssues.Select(i => i.ChargeId).ToHashSet();
-        // already.Add drops charges with an earlier issue, so only the first time, user and method
+        var alreadyIssued = Data.SlipIssues.Select(i => i.ChargeId).ToHashSet();
+        // alreadyIssued.Add drops charges with an earlier issue, so only the first time, user and method
         // are kept.
-        var issues = ids.Where(already.Add).Select(id => new SlipIssueData(
+        var issues = ids.Where(alreadyIssued.Add).Select(id => new SlipIssueData(
             id, DateTimeOffset.UtcNow, _auth.AuditActor, method)).ToList();
         // Repeating the same file must not rewrite the original audit timestamp.
         if (issues.Count == 0) return;

@@ -32,14 +32,14 @@ namespace SkolskaNaplata.Domain
 
         public static string FormatAmount(long cents)
         {
-            return ((decimal)cents / 100m).ToString("N2", CultureInfo.GetCultureInfo("sr-Latn-RS"));
+            return (cents / 100m).ToString("N2", CultureInfo.GetCultureInfo("sr-Latn-RS"));
         }
 
         public static string FormatInputAmount(long cents)
         {
             // Dot decimal and no grouping, so ParseAmount accepts the output back, e.g. 125050 ->
             // "1250.50".
-            return ((decimal)cents / 100m).ToString("0.00", CultureInfo.InvariantCulture);
+            return (cents / 100m).ToString("0.00", CultureInfo.InvariantCulture);
         }
 
         public static int ParseDays(string text)

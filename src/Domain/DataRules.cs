@@ -115,7 +115,7 @@ namespace SkolskaNaplata.Domain
             if (data.Users.Count > 200 || data.Users.Any(u => u == null) ||
                 data.LoginThrottle.Failures is < 0 or > 5)
                 throw new InvalidOperationException("Neispravna evidencija korisnika.");
-            if (data.Students.Count > 10000 || data.Students.Any(s => s == null) || (data.Students.Count > 0 && data.Version < 3))
+            if (data.Students.Count > StudentRules.MaximumStudents || data.Students.Any(s => s == null) || (data.Students.Count > 0 && data.Version < 3))
                 throw new InvalidOperationException("Neispravna evidencija učenika ili nepodržana verzija podataka.");
             foreach (StudentData student in data.Students) StudentRules.Validate(student, data.Version >= 7);
             // Classrooms must already be stored in their normalised form.

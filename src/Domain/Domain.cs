@@ -58,9 +58,9 @@ public static class PaymentRules
         foreach (var payment in data.Payments)
         {
             if (payment == null || payment.Id == Guid.Empty || payment.Date.Year < 2000 || payment.CreatedAt == default ||
-                payment.AmountCents is < 1 or > 999_999_999 || DataRules.AccountNumber(payment.AccountNumber) != payment.AccountNumber ||
+                payment.AmountCents is < 1 or > ChargeRules.MaximumAmountCents || DataRules.AccountNumber(payment.AccountNumber) != payment.AccountNumber ||
                 Reference(payment.Reference, payment.Model) != payment.Reference || !accountNumbers.Contains(payment.AccountNumber) ||
-                payment.Allocations == null || payment.Allocations.Count > 100 || payment.Allocations.Any(a => a == null || a.AmountCents is < 1 or > 999_999_999 || !charges.TryGetValue(a.ChargeId, out var c) || c.AccountNumber != payment.AccountNumber || payment.Reversal == null && c.Cancellation != null) ||
+                payment.Allocations == null || payment.Allocations.Count > 100 || payment.Allocations.Any(a => a == null || a.AmountCents is < 1 or > ChargeRules.MaximumAmountCents || !charges.TryGetValue(a.ChargeId, out var c) || c.AccountNumber != payment.AccountNumber || payment.Reversal == null && c.Cancellation != null) ||
                 payment.Allocations.Select(a => a.ChargeId).Distinct().Count() != payment.Allocations.Count || payment.UnallocatedCents < 0)
                 throw new InvalidOperationException("Neispravna uplata ili raspodela.");
             static void Text(string? value, string label, int maximum)

@@ -30,7 +30,7 @@ public static class IpsQr
         Text(c.Recipient, "primalac", 70, true);
         Text(c.PaymentPurpose, "svrha", 35, false);
         if (!System.Text.RegularExpressions.Regex.IsMatch(c.PaymentCode ?? "", "^[12][0-9]{2}$")) throw new InvalidOperationException("QR šifra plaćanja mora imati tri cifre i početi sa 1 ili 2. Osnov naplate mora biti posebno potvrđen.");
-        if (c.AmountCents is < 1 or > 999_999_999) throw new InvalidOperationException("Iznos zaduženja nije podržan.");
+        if (c.AmountCents is < 1 or > ChargeRules.MaximumAmountCents) throw new InvalidOperationException("Iznos zaduženja nije podržan.");
         if (!ReferenceNumbers.Matches(c)) throw new InvalidOperationException("Poziv na broj ne odgovara sačuvanom pravilu.");
         // Example: 12345 cents becomes "123,45", with a comma regardless of the machine culture.
         var amount = (c.AmountCents / 100m).ToString("0.00", CultureInfo.InvariantCulture).Replace('.', ',');

@@ -22,19 +22,19 @@ public static class StudentImportText
    var cells=rows[r]; string Cell(string name){int i=Array.FindIndex(headers,h=>string.Equals(h,name,StringComparison.OrdinalIgnoreCase)); return i>=0&&i<cells.Length?cells[i].Trim():"";}
    // Blank rows are skipped before the cell-count check. Raw values are captured first so that a
    // failing row still shows what was pasted.
-   if(cells.All(string.IsNullOrWhiteSpace))continue; var first=Cell("Ime"); var last=Cell("Prezime"); var cls=Cell("Odeljenje"); var number=Cell("Interni broj"); bool active=true; StudentDraft? valid=null; var err="";
+   if(cells.All(string.IsNullOrWhiteSpace))continue; var first=Cell("Ime"); var last=Cell("Prezime"); var classroom=Cell("Odeljenje"); var number=Cell("Interni broj"); bool active=true; StudentDraft? valid=null; var error="";
    try{
     if(cells.Length!=headers.Length) throw new InvalidOperationException("Broj ćelija se razlikuje od zaglavlja.");
     // An empty cell means the pupil is active.
-    var act=Cell("Aktivan"); if(act.Length>0) active=act.ToUpperInvariant() switch {"DA"or"1"or"TRUE"=>true,"NE"or"0"or"FALSE"=>false,_=>throw new InvalidOperationException("Aktivan: unesite Da/Ne, 1/0 ili ostavite prazno za aktivnog učenika.")};
+    var activeText=Cell("Aktivan"); if(activeText.Length>0) active=activeText.ToUpperInvariant() switch {"DA"or"1"or"TRUE"=>true,"NE"or"0"or"FALSE"=>false,_=>throw new InvalidOperationException("Aktivan: unesite Da/Ne, 1/0 ili ostavite prazno za aktivnog učenika.")};
     // Example: 12345678 passes, while 01234567 and 1234567 fail.
     if(number.Length>0&&(number.Length!=8||number[0]=='0'||!number.All(char.IsAsciiDigit))) throw new InvalidOperationException("Interni broj mora imati osam cifara; za novog učenika ostavite ga praznim.");
-    valid=StudentRules.Validate(new(null,first,last,cls,active));
+    valid=StudentRules.Validate(new(null,first,last,classroom,active));
     // Normalized values from validation replace the raw text.
-    first=valid.FirstName;last=valid.LastName;cls=valid.Classroom;
-   }catch(InvalidOperationException ex){err=ex.Message;}
+    first=valid.FirstName;last=valid.LastName;classroom=valid.Classroom;
+   }catch(InvalidOperationException ex){error=ex.Message;}
    // r+1 matches spreadsheet numbering, with the header on row 1.
-   output.Add(new(r+1,number,first,last,cls,active,valid,err,false,null,""));
+   output.Add(new(r+1,number,first,last,classroom,active,valid,error,false,null,""));
   }
   return output.Count==0?throw new InvalidOperationException("Nema redova učenika za pregled."):output.AsReadOnly();
  }
@@ -44,7 +44,7 @@ public static class StudentImportText
   // More than five cells in any row fails here during parsing, before the header is checked.
   void EndCell(){row.Add(value.ToString());value.Clear();closed=false; if(row.Count>5) throw new InvalidOperationException("Dozvoljeno je najviše pet kolona: Ime, Prezime, Odeljenje, Interni broj i Aktivan.");}
   // The limit is 1001 because the header counts as a row, which leaves 1000 data rows.
-  void EndRow(){EndCell();rows.Add([.. row]);row.Clear(); if(rows.Count>1001) throw new InvalidOperationException("Najviše 1.000 redova po uvozu. Podelite tabelu na manje delove.");}
+  void EndRow(){EndCell();rows.Add([.. row]);row.Clear(); if(rows.Count>MaximumRows+1) throw new InvalidOperationException("Najviše 1.000 redova po uvozu. Podelite tabelu na manje delove.");}
   for(int i=0;i<text.Length;i++)
   {
    char c=text[i];
