@@ -22,10 +22,10 @@ public static class Program
         var path = EncryptedStore.DefaultPath;
         var create = !File.Exists(path);
         EncryptedStore? store = null;
-        var secret = new SecretDialog(create ? "Novo skladište podataka" : "Otvaranje podataka",
+        var secretDialog = new SecretDialog(create ? "Novo skladište podataka" : "Otvaranje podataka",
             create ? "Izaberite lozinku skladišta (najmanje 12 znakova). Bez nje podaci ne mogu da se otvore." : "Unesite lozinku skladišta podataka.",
             create, async password => store = await Task.Run(() => EncryptedStore.OpenOrCreate(path, password, create)));
-        if (secret.ShowDialog() != true || store is null) return;
+        if (secretDialog.ShowDialog() != true || store is null) return;
 
         using (store)
         {

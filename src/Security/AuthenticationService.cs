@@ -130,7 +130,7 @@ public sealed class AuthenticationService
             {
                 // The per-user counter follows the same rule: five failures lock that account for
                 // five minutes, counting from the moment of the fifth failure.
-                var failures = user.LockedUntil is { } l && l <= Now ? 1 : user.Failures + 1;
+                var failures = user.LockedUntil is { } lockedUntil && lockedUntil <= Now ? 1 : user.Failures + 1;
                 var index = users.FindIndex(u => u.Id == user.Id);
                 users[index] = user with { Failures = failures, LockedUntil = failures >= 5 ? Now.AddMinutes(5) : null };
             }

@@ -12,6 +12,6 @@ public sealed class SensitiveApproval
     internal byte[] PayloadHash { get; }
     internal DateTimeOffset Expires { get; }
     internal bool Consumed { get; set; }
-    internal SensitiveApproval(AuthenticationService owner, Guid user, Guid session, string operation, byte[] hash, DateTimeOffset expires)
-    { Owner = owner; UserId = user; SessionId = session; Operation = operation; PayloadHash = hash; Expires = expires; }
+    internal SensitiveApproval(AuthenticationService owner, Guid userId, Guid sessionId, string operation, byte[] payloadHash, DateTimeOffset expires)
+    { Owner = owner; UserId = userId; SessionId = sessionId; Operation = operation; PayloadHash = payloadHash; Expires = expires; }
 }

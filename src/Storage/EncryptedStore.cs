@@ -55,7 +55,7 @@ public sealed class EncryptedStore : IDisposable
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         // The lock file is opened before the existence checks and held with FileShare.None until
         // Dispose. A second session on the same path fails here before reading anything.
-        var stream = new FileStream(path + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+        var sessionLock = new FileStream(path + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         byte[]? key = null;
         try
         {
@@ -76,14 +76,14 @@ public sealed class EncryptedStore : IDisposable
                 key = DeriveKey(password, salt);
                 data = Decode(payload, key);
             }
-            var store = new EncryptedStore(path, salt, key, stream, data);
+            var store = new EncryptedStore(path, salt, key, sessionLock, data);
             if (create) store.Save(data);
             return store;
         }
         catch
         {
             if (key is not null) CryptographicOperations.ZeroMemory(key);
-            stream.Dispose();
+            sessionLock.Dispose();
             throw;
         }
     }
